@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Threading;
 using BravoZa;
 using Xunit;
@@ -97,9 +98,9 @@ namespace BravoZa.Tests
         public void UpdateIsDownloadedBesideTheLibraryAtStart()
         {
             Client.Invoke("time");
-            var library = typeof(Client).Assembly.Location;
-            var update = Path.Combine(Path.GetDirectoryName(library), Environment.Is64BitProcess ? "updatearmalog_x64.dll" : "updatearmalog.dll");
-            var served = File.ReadAllBytes(library);
+            var name = Environment.Is64BitProcess ? "updatearmalog_x64.dll" : "updatearmalog.dll";
+            var update = Path.Combine(Path.GetDirectoryName(typeof(Client).Assembly.Location), name);
+            var served = new HttpClient().GetByteArrayAsync("https://downloads.example/" + name).Result;
             Assert.Equal("True", WaitFor(() => (File.Exists(update) && File.ReadAllBytes(update).SequenceEqual(served)).ToString(), a => a == "True"));
         }
 
