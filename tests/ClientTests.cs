@@ -19,8 +19,9 @@ namespace BravoZa.Tests
             Calls.Open();
             var basePath = Path.GetDirectoryName(typeof(Client).Assembly.Location);
             var logname = "test_" + Guid.NewGuid().ToString("N");
-            var logfile = Path.Combine(basePath, string.Format("{0}__{1:dd_MM_yyyy}.log", logname, DateTime.Now));
-            var escaped = Path.Combine(Path.GetDirectoryName(basePath), string.Format("{0}__{1:dd_MM_yyyy}.log", logname, DateTime.Now));
+            var filename = string.Format("{0}__{1:dd_MM_yyyy}.log", logname, DateTime.Now);
+            var logfile = Path.Combine(basePath, filename);
+            var escaped = Path.Combine(Path.GetDirectoryName(basePath), filename);
 
             Assert.Equal(Success(), Client.Invoke(string.Format("2../{0}|outside", logname)));
             Assert.Equal(Success(), Client.Invoke(string.Format("2{0}|first entry|with a bar", logname)));
