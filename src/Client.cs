@@ -60,7 +60,7 @@ namespace BravoZa
         private const int PacketSize = 1024;
         private static bool ConsoleLoaded = false;
         private static bool DownloadingFile = false;
-        private static Dictionary<string, string> BEBansArray = new Dictionary<string, string>();
+        private static ConcurrentDictionary<string, string> BEBansArray = new ConcurrentDictionary<string, string>();
         private static bool IgnoreCalls = true;
         private static readonly List<string> logsToWrite = new List<string>();
         private static string localBansFile = Path.Combine(ProcessPath, "ban.txt");
@@ -116,7 +116,7 @@ namespace BravoZa
 
             var TimerWriteLogs = new Timer { AutoReset = true, Interval = 300 };
 
-            TimerWriteLogs.Elapsed += ( sender, args ) => WriteLogsFromArray();
+            TimerWriteLogs.Elapsed += ( sender, args ) => { lock (logsToWrite) { WriteLogsFromArray(); } };
 
             TimerWriteLogs.Enabled = true;
         }
@@ -227,7 +227,10 @@ namespace BravoZa
 		{
             if (args.Contains('|'))
             {
-                logsToWrite.Add(args);
+                lock (logsToWrite)
+                {
+                    logsToWrite.Add(args);
+                }
                 return ArmaResponse.Success();
             }
             return ArmaResponse.Error(string.Format("Can not write Log with input: {0}", args));
@@ -257,7 +260,7 @@ namespace BravoZa
                     webClient.Headers.Add("user-agent", "valdeRia DLL");
                     webClient.DownloadFileCompleted += Client_DownloadFileCompleted;
                     webClient.DownloadProgressChanged += Client_DownloadProgressChanged;
-                    webClient.DownloadFileAsync(new Uri("https://downloads.example/" + filename), updateDLLPath);
+                    webClient.DownloadFileAsync(new Uri("https://downloads.example/" + filename), updateDLLPath, updateDLLPath);
                 }
                 catch
                 {
@@ -292,6 +295,18 @@ namespace BravoZa
         private static void Client_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
             DownloadingFile = false;
+            ((System.Net.WebClient)sender).Dispose();
+            if (e.Error != null)
+            {
+                try
+                {
+                    File.Delete((string)e.UserState);
+                }
+                catch
+                { }
+                Console.WriteLine("Download failed: {0}", e.Error.Message);
+                return;
+            }
             Console.WriteLine("Download done!");
         }
 
@@ -407,9 +422,8 @@ namespace BravoZa
                 {
                     return BEBansArray[SteamIdIn];
                 }
-                if (!BEBansArray.ContainsKey(SteamIdIn))
+                if (BEBansArray.TryAdd(SteamIdIn, ""))
                 {
-                    BEBansArray.Add(SteamIdIn, "");
                     Task.Factory.StartNew(() =>
                     {
                         BEbanCheckRequest(SteamIdIn);
@@ -816,7 +830,7 @@ namespace BravoZa
                     string[] file = File.ReadAllText(localBansFile).Split(new char[] { '\n' }).Select(s => s.Trim()).ToArray();
                     myStringArray = file;
                 }
-                if (!myStringArray.Contains(uidInput))
+                if (!myStringArray.Any(s => s.StartsWith(uidInput)))
                 {
                     var writer = new StreamWriter(File.Open(localBansFile, FileMode.Append), System.Text.Encoding.UTF8);
                     writer.WriteLine(uidInput);
@@ -861,6 +875,10 @@ namespace BravoZa
                             {
                                 testResult += uidInFile + "\n";
                             }
+                        }
+                        else if (uidInFile != "")
+                        {
+                            testResult += uidInFile + "\n";
                         }
                         
                     }

@@ -102,6 +102,26 @@ namespace BravoZa.Tests
             var update = Path.Combine(Path.GetDirectoryName(typeof(Client).Assembly.Location), name);
             var served = new HttpClient().GetByteArrayAsync("https://downloads.example/" + name).Result;
             Assert.Equal("True", WaitFor(() => (File.Exists(update) && File.ReadAllBytes(update).SequenceEqual(served)).ToString(), a => a == "True"));
+
+            // A download that fails leaves no file behind, so that the next start downloads again.
+            var folder = Directory.CreateTempSubdirectory().FullName;
+            foreach (var file in new[] { "example.dll", "example.deps.json", "example.runtimeconfig.json", "BravoZa.dll" })
+            {
+                File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(folder, file));
+            }
+            var unreachable = new ProcessStartInfo("dotnet", "example.dll") { WorkingDirectory = folder, RedirectStandardInput = true, RedirectStandardOutput = true };
+            unreachable.Environment["HTTPS_PROXY"] = "http://127.0.0.1:9";
+            using (var process = Process.Start(unreachable))
+            {
+                process.StandardInput.WriteLine("time");
+                string line;
+                while (!(line = process.StandardOutput.ReadLine()).StartsWith("Download "))
+                { }
+                process.Kill();
+                Assert.StartsWith("Download failed: ", line);
+            }
+            Assert.False(File.Exists(Path.Combine(folder, name)));
+            Directory.Delete(folder, true);
         }
 
         [Fact]
