@@ -824,13 +824,12 @@ namespace BravoZa
             try
             {
                 uidInput = uidInput.Substring(0, 17);
-                string[] myStringArray = new string[] { };
+                string[] linesInFile = new string[] { };
                 if (File.Exists(localBansFile))
                 {
-                    string[] file = File.ReadAllText(localBansFile).Split(new char[] { '\n' }).Select(s => s.Trim()).ToArray();
-                    myStringArray = file;
+                    linesInFile = File.ReadAllText(localBansFile).Split(new char[] { '\n' }).Select(s => s.Trim()).ToArray();
                 }
-                if (!myStringArray.Any(s => s.StartsWith(uidInput)))
+                if (!linesInFile.Any(s => s.StartsWith(uidInput)))
                 {
                     var writer = new StreamWriter(File.Open(localBansFile, FileMode.Append), System.Text.Encoding.UTF8);
                     writer.WriteLine(uidInput);
@@ -860,29 +859,29 @@ namespace BravoZa
                 uidInput = uidInput.Substring(0, 17);
                 if (File.Exists(localBansFile))
                 {
-                    string[] test = File.ReadAllText(localBansFile).Split(new char[] { '\n' }).Select(s => s.Trim()).ToArray();
-                    string testResult = "";
-                    foreach (var uidInFile in test)
+                    string[] linesInFile = File.ReadAllText(localBansFile).Split(new char[] { '\n' }).Select(s => s.Trim()).ToArray();
+                    string remainingLines = "";
+                    foreach (var uidInFile in linesInFile)
                     {
                         if (uidInFile.Length >= 17)
                         {
-                            var uidInFile2 = uidInFile.Substring(0, 17);
-                            if (uidInput == uidInFile2)
+                            var uidPrefixInFile = uidInFile.Substring(0, 17);
+                            if (uidInput == uidPrefixInFile)
                             {
                                 uidRemoved = true;
                             }
                             else
                             {
-                                testResult += uidInFile + "\n";
+                                remainingLines += uidInFile + "\n";
                             }
                         }
                         else if (uidInFile != "")
                         {
-                            testResult += uidInFile + "\n";
+                            remainingLines += uidInFile + "\n";
                         }
                         
                     }
-                    File.WriteAllText(localBansFile, testResult);
+                    File.WriteAllText(localBansFile, remainingLines);
                     if (uidRemoved)
                     {
                         var returnString = string.Format("{0} - Ban removed", uidInput);
