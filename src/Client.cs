@@ -317,18 +317,18 @@ namespace BravoZa
                 try
                 {
                     string[] input = args.Split(new string[] { ";;" }, StringSplitOptions.None);
-                    var webClient2 = new System.Net.WebClient();
-                    webClient2.Headers.Clear();
-                    webClient2.Headers.Add("user-agent", "valdeRia DLL");
-                    webClient2.Headers.Add("owner", string.Format("{0}", customerID));
-                    webClient2.Headers.Add("mod", string.Format("{0}", input[0]));
-                    webClient2.Headers.Add("valderiaversion", string.Format("{0}", input[3]));
+                    var webClient = new System.Net.WebClient();
+                    webClient.Headers.Clear();
+                    webClient.Headers.Add("user-agent", "valdeRia DLL");
+                    webClient.Headers.Add("owner", string.Format("{0}", customerID));
+                    webClient.Headers.Add("mod", string.Format("{0}", input[0]));
+                    webClient.Headers.Add("valderiaversion", string.Format("{0}", input[3]));
                     System.Collections.Specialized.NameValueCollection data = new System.Collections.Specialized.NameValueCollection();
                     data["logname"] = input[1];
                     data["logentry"] = input[2];
                     data["servername"] = serverName;
-                    webClient2.UploadValues(valdeRiaURL + "RemoteLog.php", data);
-                    webClient2.Dispose();
+                    webClient.UploadValues(valdeRiaURL + "RemoteLog.php", data);
+                    webClient.Dispose();
                 }
                 catch
                 { }
@@ -343,18 +343,18 @@ namespace BravoZa
                 try
                 {
                     string[] input = args.Split(new string[] { "§§" }, StringSplitOptions.None);
-                    var webClient2 = new System.Net.WebClient();
-                    webClient2.Headers.Clear();
-                    webClient2.Headers.Add("user-agent", "valdeRia DLL");
-                    webClient2.Headers.Add("mod", string.Format("{0}", input[0]));
-                    webClient2.Headers.Add("valderiaversion", string.Format("{0}", input[4]));
-                    webClient2.Headers.Add("owner", string.Format("{0}", input[5]));
+                    var webClient = new System.Net.WebClient();
+                    webClient.Headers.Clear();
+                    webClient.Headers.Add("user-agent", "valdeRia DLL");
+                    webClient.Headers.Add("mod", string.Format("{0}", input[0]));
+                    webClient.Headers.Add("valderiaversion", string.Format("{0}", input[4]));
+                    webClient.Headers.Add("owner", string.Format("{0}", input[5]));
                     System.Collections.Specialized.NameValueCollection data = new System.Collections.Specialized.NameValueCollection();
                     data["logname"] = input[1];
                     data["logentry"] = input[2];
                     data["servername"] = serverName;
-                    webClient2.UploadValues(valdeRiaURL + "report_log.php", data);
-                    webClient2.Dispose();
+                    webClient.UploadValues(valdeRiaURL + "report_log.php", data);
+                    webClient.Dispose();
                 }
                 catch
                 { }
@@ -368,12 +368,12 @@ namespace BravoZa
             {
                 try
                 {
-                    var webClient2 = new System.Net.WebClient();
-                    webClient2.Headers.Clear();
-                    webClient2.Headers.Add("user-agent", "valdeRia DLL");
-                    webClient2.Headers.Add("sid", string.Format("{0}", uid));
-                    webClient2.DownloadString(valdeRiaURL + "report_uid.php");
-                    webClient2.Dispose();
+                    var webClient = new System.Net.WebClient();
+                    webClient.Headers.Clear();
+                    webClient.Headers.Add("user-agent", "valdeRia DLL");
+                    webClient.Headers.Add("sid", string.Format("{0}", uid));
+                    webClient.DownloadString(valdeRiaURL + "report_uid.php");
+                    webClient.Dispose();
                 }
                 catch
                 { }
