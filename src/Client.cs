@@ -320,9 +320,9 @@ namespace BravoZa
                     var webClient = new System.Net.WebClient();
                     webClient.Headers.Clear();
                     webClient.Headers.Add("user-agent", "valdeRia DLL");
-                    webClient.Headers.Add("owner", string.Format("{0}", customerID));
-                    webClient.Headers.Add("mod", string.Format("{0}", input[0]));
-                    webClient.Headers.Add("valderiaversion", string.Format("{0}", input[3]));
+                    webClient.Headers.Add("owner", customerID);
+                    webClient.Headers.Add("mod", input[0]);
+                    webClient.Headers.Add("valderiaversion", input[3]);
                     System.Collections.Specialized.NameValueCollection data = new System.Collections.Specialized.NameValueCollection();
                     data["logname"] = input[1];
                     data["logentry"] = input[2];
@@ -346,9 +346,9 @@ namespace BravoZa
                     var webClient = new System.Net.WebClient();
                     webClient.Headers.Clear();
                     webClient.Headers.Add("user-agent", "valdeRia DLL");
-                    webClient.Headers.Add("mod", string.Format("{0}", input[0]));
-                    webClient.Headers.Add("valderiaversion", string.Format("{0}", input[4]));
-                    webClient.Headers.Add("owner", string.Format("{0}", input[5]));
+                    webClient.Headers.Add("mod", input[0]);
+                    webClient.Headers.Add("valderiaversion", input[4]);
+                    webClient.Headers.Add("owner", input[5]);
                     System.Collections.Specialized.NameValueCollection data = new System.Collections.Specialized.NameValueCollection();
                     data["logname"] = input[1];
                     data["logentry"] = input[2];
@@ -371,7 +371,7 @@ namespace BravoZa
                     var webClient = new System.Net.WebClient();
                     webClient.Headers.Clear();
                     webClient.Headers.Add("user-agent", "valdeRia DLL");
-                    webClient.Headers.Add("sid", string.Format("{0}", uid));
+                    webClient.Headers.Add("sid", uid);
                     webClient.DownloadString(valdeRiaURL + "report_uid.php");
                     webClient.Dispose();
                 }
