@@ -616,10 +616,10 @@ namespace BravoZa
                         int index = filepath.LastIndexOf("\\") + 1;
                         if (index > 0)
                         {
-                            var file = filepath.Substring(0, index);
-                            if (!Directory.Exists(file))
+                            var directory = filepath.Substring(0, index);
+                            if (!Directory.Exists(directory))
                             {
-                                Directory.CreateDirectory(file);
+                                Directory.CreateDirectory(directory);
                             }
                         }
                     }
@@ -709,16 +709,16 @@ namespace BravoZa
                     return ArmaResponse.Error("WebRequestResponse: no input (args empty!)");
                 }
 
-                var parseMarshall = args.Split(new[]{'|'});
+                var split = args.Split(new[]{'|'});
 
                 int jobId;
-                if(!int.TryParse(parseMarshall[0], out jobId))
+                if(!int.TryParse(split[0], out jobId))
                 {
                     return ArmaResponse.Error("WebRequestResponse: could not parse job id");
                 }
 
                 var jobPart = 0;
-                if (parseMarshall.Length > 1 && !int.TryParse(parseMarshall[1], out jobPart))
+                if (split.Length > 1 && !int.TryParse(split[1], out jobPart))
                 {
                     return ArmaResponse.Error("WebRequestResponse: could not parse job part");
                 }
@@ -796,9 +796,9 @@ namespace BravoZa
         {
             try
             {
-                var Split = args.Split(new char[] { '|' }, 2);
-                var id = Split[0];
-                var input = Split[1];
+                var split = args.Split(new char[] { '|' }, 2);
+                var id = split[0];
+                var input = split[1];
 
                 switch (id)
                 {
