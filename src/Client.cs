@@ -282,8 +282,8 @@ namespace BravoZa
         {
             if (DownloadingFile)
             {
-                double bytesIn = double.Parse(e.BytesReceived.ToString());
-                double totalBytes = double.Parse(e.TotalBytesToReceive.ToString());
+                double bytesIn = e.BytesReceived;
+                double totalBytes = e.TotalBytesToReceive;
                 double percentage = bytesIn / totalBytes * 100;
                 if (percentage < 100)
                 {
@@ -757,7 +757,7 @@ namespace BravoZa
                             }
 
                             var start = jobPart * PacketSize;
-                            return ArmaResponse.Success(string.Format("{0}{1}", (char)(ushort)parts, response.SafeSubstring(start, PacketSize)));
+                            return ArmaResponse.Success(string.Format("{0}{1}", (char)parts, response.SafeSubstring(start, PacketSize)));
                         }
                 }
             }
