@@ -399,17 +399,17 @@ namespace BravoZa
 
         private static void BEbanCheckRequest(string SteamIdIn)
         {
-            string BEbanCheck;
-            BEbanCheck = BEBancheck.be_bancheck("arma31", 2344, SteamIdIn);
-            if (BEbanCheck.Contains("Global Ban"))
+            string reason;
+            reason = BEBancheck.be_bancheck("arma31", 2344, SteamIdIn);
+            if (reason.Contains("Global Ban"))
             {
-                BEBansArray[SteamIdIn] = string.Format("[1,\"{0}\",\"A3\",\"{1}\"]", SteamIdIn, BEbanCheck);
+                BEBansArray[SteamIdIn] = string.Format("[1,\"{0}\",\"A3\",\"{1}\"]", SteamIdIn, reason);
                 return;
             }
-            BEbanCheck = BEBancheck.be_bancheck("arma2oa1", 2324, SteamIdIn);
-            if (BEbanCheck.Contains("Global Ban"))
+            reason = BEBancheck.be_bancheck("arma2oa1", 2324, SteamIdIn);
+            if (reason.Contains("Global Ban"))
             {
-                BEBansArray[SteamIdIn] = string.Format("[1,\"{0}\",\"A2\",\"{1}\"]", SteamIdIn, BEbanCheck);
+                BEBansArray[SteamIdIn] = string.Format("[1,\"{0}\",\"A2\",\"{1}\"]", SteamIdIn, reason);
                 return;
             }
         }
